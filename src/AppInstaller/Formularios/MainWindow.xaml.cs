@@ -1,5 +1,5 @@
 using AppInstaller.Clases;
-using AppVersions.Library.Version;
+using static AppVersions.Library.Version;
 using CSharpLib;
 using System;
 using System.Collections.Generic;
