@@ -11,8 +11,8 @@ namespace AppVersions.Library
 {
     public class Version
     {
-        // Servicio WebApi para el alojamiento de las versiones
-        private const string URL = "https://appversions.example/version/";
+        // Servicio WebApi para el alojamiento de las versiones (la variable de entorno APPVERSIONS_URL, si existe, la sustituye)
+        private static string URL => Environment.GetEnvironmentVariable("APPVERSIONS_URL") ?? "https://appversions.example/version/";
 
         // VERSION
         public int version_number { get; set; }
@@ -114,7 +114,7 @@ namespace AppVersions.Library
                 using (HttpClient clienteConsultas = new HttpClient())
                 {
                     // hago esto para evitarme el problema de los // de la URL
-                    string URLConsulta = "https://appversions.example/version/" + "/download/"
+                    string URLConsulta = URL + "/download/"
                         + app_id + "/" + version_number.ToString() + "/" + file_name;
 
                     // Enviamos la consulta, pero haciendo `await` cuando están los encabezados de los datos, pero no los datos en sí
