@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Xml;
@@ -172,6 +173,16 @@ namespace AppInstaller.Clases
                     return false;
                 }
                 return false;
+            }
+        }
+        /// <summary>
+        /// Verdadero cuando el proceso no se ejecuta como administrador, para avisar en pantalla.
+        /// </summary>
+        public bool MostrarSolicitarAdmin
+        {
+            get
+            {
+                return !new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
             }
         }
         public bool EsInstalacion
