@@ -40,6 +40,7 @@ namespace AppInstaller.Clases
         /// </summary>
         public static Task<string> InstalarServicio(string rutaEjecutable, bool x64, bool desinstalar)
         {
+            string mensajeError = (desinstalar ? "Error al desinstalar el servicio " : "Error al instalar el servicio ") + rutaEjecutable;
             return Task.Run(() =>
             {
                 try
@@ -55,12 +56,12 @@ namespace AppInstaller.Clases
                         proceso.Start();
                         string salida = proceso.StandardOutput.ReadToEnd();
                         proceso.WaitForExit();
-                        return proceso.ExitCode == 0 ? "" : (desinstalar ? "Error al desinstalar el servicio " : "Error al instalar el servicio ") + rutaEjecutable + ":\n" + salida;
+                        return proceso.ExitCode == 0 ? "" : mensajeError + ":\n" + salida;
                     }
                 }
                 catch (Exception e)
                 {
-                    return (desinstalar ? "Error al desinstalar el servicio " : "Error al instalar el servicio ") + rutaEjecutable + ": " + e.Message;
+                    return mensajeError + ": " + e.Message;
                 }
             });
         }
