@@ -34,6 +34,9 @@ namespace AppInstaller
                     // Esci
                     return null;
                 }
+                // Se la dll è già stata caricata, restituiamo quella e non una seconda copia
+                System.Reflection.Assembly caricata = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name.Replace(".", "_") == dsName);
+                if (caricata != null) return caricata;
                 // Prendimi la dll dalle risorse...
                 System.Resources.ResourceManager rm = new System.Resources.ResourceManager(this.GetType().Namespace + ".Properties.Resources", System.Reflection.Assembly.GetExecutingAssembly());
                 // La variabile object contiene i bits della dll
