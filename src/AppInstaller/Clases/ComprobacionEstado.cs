@@ -253,11 +253,11 @@ namespace AppInstaller.Clases
                             // The copy receives only the action and the quoted path, without
                             // MOVEINSTALLER, so it takes the parse branch instead of copying
                             // itself again.
-                            Process proceso = Process.Start(new ProcessStartInfo
+                            Process.Start(new ProcessStartInfo
                             {
                                 FileName = carpetaTemporal + "\\" + archivoInstalador.Name,
                                 Arguments = Accion + " \"" + RutaArchivoInfo + "\""
-                            });
+                            })?.Dispose();
                             return null;
                         }
                         catch (Exception e) { estado.InfoError = "Error al copiar el instalador a la carpeta temporal: " + e.Message; }
