@@ -300,6 +300,10 @@ namespace AppInstaller
                                                         MessageBox.Show(mensajeError, "Error en la restauración de archivos", MessageBoxButton.OK, MessageBoxImage.Error);
                                                     }
 
+                                                    //Volvemos a iniciar los servicios que habíamos detenido
+                                                    foreach (string servicio in listaServiciosDetenidos)
+                                                        await ServiceManager.IniciarServicio(servicio);
+
                                                     throw new Exception("Proceso cancelado");
                                                 }
                                             }
@@ -384,6 +388,8 @@ namespace AppInstaller
                                                     proceso.EnableRaisingEvents = true;
                                                     proceso.Start();
                                                     await Task.Run(()=> {
+                                                        // Se lee la salida para que el proceso no se bloquee con el búfer lleno
+                                                        proceso.StandardOutput.ReadToEnd();
                                                         proceso.WaitForExit();
                                                     });
                                                 }
@@ -451,9 +457,6 @@ namespace AppInstaller
             MessageBoxResult resultadoPregunta = MessageBox.Show("¿Proceder con la desinstalación?", "Desinstalar aplicación", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (resultadoPregunta == MessageBoxResult.No)
                 return;
-
-            if (Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\" + Properties.Resources.AppID))
-                Directory.Delete(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\" + Properties.Resources.AppID, true);
 
             resultadoComprobacion.FormularioActivo = false;
 
@@ -567,6 +570,10 @@ namespace AppInstaller
                             {
 
                             }
+
+                        //Sólo se borra la ruta guardada una vez desinstalada la aplicación
+                        if (Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\" + Properties.Resources.AppID))
+                            Directory.Delete(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\" + Properties.Resources.AppID, true);
 
                         string resultadoBorrarDesinstalador = Registro.RemoveUninstaller(resultadoComprobacion.InfoVersion.app_id);
                         if (resultadoBorrarDesinstalador != "")
