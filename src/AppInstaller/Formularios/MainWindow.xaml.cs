@@ -245,8 +245,8 @@ namespace AppInstaller
                         XmlDocument xmlInfo = new XmlDocument();
                         xmlInfo.Load(carpetaTemporal + @"\appinfo.xml");
 
-                        XmlNode nodoPasi = xmlInfo.SelectSingleNode("App/Install");
-                        if(nodoPasi != null)
+                        XmlNode nodoInstalar = xmlInfo.SelectSingleNode("App/Install");
+                        if(nodoInstalar != null)
                         {
                             //Creamos carpeta destino si no existe
                             if (!Directory.Exists(carpetaDestino))
@@ -255,10 +255,10 @@ namespace AppInstaller
                             List<string> listaServiciosDetenidos = new List<string>();
 
                             BarraProgreso.Value = 0;
-                            BarraProgreso.Maximum = nodoPasi.ChildNodes.Count;
+                            BarraProgreso.Maximum = nodoInstalar.ChildNodes.Count;
 
                             //Ejecutamos acciones
-                            foreach (XmlElement accion in nodoPasi.ChildNodes)
+                            foreach (XmlElement accion in nodoInstalar.ChildNodes)
                             {
                                 BarraProgreso.Value += 1;
                                 switch (accion.GetAttribute("Do"))
