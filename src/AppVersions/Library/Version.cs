@@ -65,9 +65,8 @@ namespace AppVersions.Library
                         // Si la respuesta es un 200, proseguimos con la deserialización del JSON
                         if (response.IsSuccessStatusCode)
                         {
-                            Version versionObtenido = JsonConvert.DeserializeObject<Version>(retorno.message);
                             // Devolvemos el valor y metemos la respuesta en el objeto
-                            retorno.data = versionObtenido;
+                            retorno.data = JsonConvert.DeserializeObject<Version>(retorno.message);
 
                         }
                     }
@@ -186,7 +185,7 @@ namespace AppVersions.Library
                                             if (Progreso != null)
                                             {
                                                 // Calculamos el porcentaje de la descarga (calculado con la diferencia con la cantidad) y lo convertimos a entero
-                                                int porcentaje = (int)(((double)receivedBytes / (double)contentLength) * 100);
+                                                int porcentaje = (int)((receivedBytes / (double)contentLength) * 100);
                                                 // Si el porcentaje es distinto al último progreso...
                                                 if (porcentaje != progresoActual)
                                                 {
